@@ -123,15 +123,14 @@ namespace DGDecrypt
                 // assumes files under 2 GB. A file shorter than 8 bytes makes the header check
                 // below throw, which the caller reports as a message.
                 byte[] file = br.ReadBytes((int)(br.BaseStream.Length));
-                // The destination is created before the header check, so a failure during
-                // decryption leaves a partial or empty output file behind.
+                bool hasHeader = BitConverter.ToUInt64(file, 0) == SFDHeader;
                 using (BinaryWriter bw = new BinaryWriter(File.Create(dest)))
                 {
                     // A file that starts with this 8-byte value keeps it as plain text: it is
                     // written back unchanged and only the bytes after it go through the cipher.
                     // Files without it are processed whole, so the same routine serves both
                     // directions.
-                    if (BitConverter.ToUInt64(file, 0) == SFDHeader)
+                    if (hasHeader)
                     {
                         byte[] driftFile = new byte[file.Length - 8];
                         Array.Copy(file, 8, driftFile, 0, driftFile.Length);
