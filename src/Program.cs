@@ -132,10 +132,10 @@ namespace DGDecrypt
                     // directions.
                     if (hasHeader)
                     {
-                        byte[] driftFile = new byte[file.Length - 8];
-                        Array.Copy(file, 8, driftFile, 0, driftFile.Length);
+                        byte[] body = new byte[file.Length - 8];
+                        Array.Copy(file, 8, body, 0, body.Length);
                         bw.Write(SFDHeader);
-                        bw.Write(ppDecrypt.DecryptFile(driftFile, ppFormat.DG_SFD));
+                        bw.Write(ppDecrypt.DecryptFile(body, ppFormat.DG_SFD));
                     }
                     else
                     {
